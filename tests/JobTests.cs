@@ -145,6 +145,8 @@ public class JobTests
         g.WalkTo(Movement.e.wardrobe);
         g.Confirm();
         Assert.Equal("Wardrobe is empty", Play.Prompt);
+        g.Wait(3.1f);
+        Assert.Equal("Confirm - change clothes", Play.Prompt);
 
         StarMap.Planet p = Play.EasyPlanet();
         p.offerItem = Play.Map.clothings[2];
@@ -289,11 +291,33 @@ public class JobTests
         Assert.NotSame(first, Play.Map);
     }
 
-    [Fact]
-    public void PublicCallsWriteSIPrefixesAndConvertHSV()
+    [Theory]
+    [InlineData(0, false, false, "0")]
+    [InlineData(999, false, false, "999")]
+    [InlineData(12345, false, false, "12.345k")]
+    [InlineData(12345, true, true, "12.345 kilo")]
+    [InlineData(-0.005, false, false, "-5m")]
+    public void ToSIWritesTheNumberWithItsPrefix(double d, bool full, bool space, string expected)
     {
-        Assert.Equal("12.345k", Utils.ToSI(12345));
-        Color c = StarMap.HSVToRGB(0.5f, 1, 1);
-        Assert.Equal((0f, 1f, 1f), (c.r, c.g, c.b));
+        Assert.Equal(expected, Utils.ToSI(d, full, null, space));
+    }
+
+    [Theory]
+    [InlineData(0.3f, 0f, 0.5f, 0.5f, 0.5f, 0.5f)]
+    [InlineData(0.3f, 1f, 0f, 0f, 0f, 0f)]
+    [InlineData(-0.1f, 1f, 1f, 1f, 0f, 0.6f)]
+    [InlineData(0.1f, 1f, 1f, 1f, 0.6f, 0f)]
+    [InlineData(0.25f, 1f, 1f, 0.5f, 1f, 0f)]
+    [InlineData(0.4f, 1f, 1f, 0f, 1f, 0.4f)]
+    [InlineData(0.5f, 1f, 1f, 0f, 1f, 1f)]
+    [InlineData(0.75f, 1f, 1f, 0.5f, 0f, 1f)]
+    [InlineData(0.9f, 1f, 1f, 1f, 0f, 0.6f)]
+    [InlineData(1f, 1f, 1f, 1f, 0f, 0f)]
+    public void HSVToRGBTurnsEachSixthOfTheHueIntoAColor(float h, float s, float v, float r, float g, float b)
+    {
+        Color c = StarMap.HSVToRGB(h, s, v);
+        Assert.Equal(r, c.r, 3);
+        Assert.Equal(g, c.g, 3);
+        Assert.Equal(b, c.b, 3);
     }
 }
