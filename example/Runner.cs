@@ -20,8 +20,7 @@ public class Runner
         "  tap NAME       hold it for one frame, release it, run one more frame\n" +
         "  wait SECONDS   run frames for that much game time\n" +
         "  look           print what the screen shows\n" +
-        "NAME: confirm, left, right, up, down, escape, r, return\n" +
-        "Lines that start with # are skipped.";
+        "NAME: confirm, left, right, up, down, escape, r, return";
 
     static readonly string[] Controls = { "confirm", "left", "right", "up", "down", "escape", "r", "return" };
 
@@ -68,7 +67,7 @@ public class Runner
     {
         if (Quit) return false;
         string[] words = line.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length == 0 || words[0].StartsWith("#")) return true;
+        if (words.Length == 0) return true;
         string command = words[0].ToLowerInvariant();
         string arg = words.Length > 1 ? words[1].ToLowerInvariant() : null;
         float seconds;

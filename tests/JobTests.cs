@@ -100,9 +100,7 @@ public class JobTests
         g.Confirm();
         Assert.Equal("Destination not set", Play.Prompt);
         StarMap.Planet p = Play.EasyPlanet();
-        g.SetDestination(p);
-        g.WalkTo(Movement.e.cockpit);
-        g.Confirm();
+        g.Jump(p);
         Assert.Equal(2, Engines.e.animator.GetInteger("state"));
         Assert.Contains("Flying to the surface of " + p.name, g.Output.ToString());
         g.WaitFor(() => Play.Map.shipState == StarMap.ShipState.Landed);
@@ -200,18 +198,20 @@ public class JobTests
         g.WaitFor(() => Play.Map.shipState == StarMap.ShipState.InSpace);
     }
 
+    static void JumpIntoBlackHole(Play g)
+    {
+        g.Wait(3);
+        g.Jump(Play.Replace(Play.Planets(2)[1], new StarMap.DeadSpace()));
+        g.Wait(5);
+        Assert.True(Play.Map.blackHole.gameObject.activeSelf);
+    }
+
     [Fact]
     public void BlackHolePullsTheShipInAndRestarts()
     {
         using Play g = new Play();
-        g.Wait(3);
         StarMap first = Play.Map;
-        StarMap.DeadSpace hole = Play.Replace(Play.Planets(2)[1], new StarMap.DeadSpace());
-        g.SetDestination(hole);
-        g.WalkTo(Movement.e.cockpit);
-        g.Confirm();
-        g.Wait(12);
-        Assert.True(Play.Map.blackHole.gameObject.activeSelf);
+        JumpIntoBlackHole(g);
         g.WaitFor(() => Play.Map != first, 30);
     }
 
@@ -219,17 +219,9 @@ public class JobTests
     public void JumpingAwayInTimeEscapesTheBlackHole()
     {
         using Play g = new Play();
-        g.Wait(3);
         StarMap first = Play.Map;
-        StarMap.DeadSpace hole = Play.Replace(Play.Planets(2)[1], new StarMap.DeadSpace());
-        g.SetDestination(hole);
-        g.WalkTo(Movement.e.cockpit);
-        g.Confirm();
-        g.Wait(5);
-        Assert.True(Play.Map.blackHole.gameObject.activeSelf);
-        g.SetDestination(Play.EasyPlanet());
-        g.WalkTo(Movement.e.cockpit);
-        g.Confirm();
+        JumpIntoBlackHole(g);
+        g.Jump(Play.EasyPlanet());
         g.WaitFor(() => Play.Map.shipState == StarMap.ShipState.Landed);
         Assert.Same(first, Play.Map);
         Assert.False(Play.Map.blackHole.gameObject.activeSelf);

@@ -166,11 +166,17 @@ public class Play : IDisposable
         Wait(0.5f);
     }
 
-    public void FlyTo(StarMap.StarSystem s)
+    /// <summary>Sets s as the destination and presses Confirm at the cockpit.</summary>
+    public void Jump(StarMap.StarSystem s)
     {
         SetDestination(s);
         WalkTo(Movement.e.cockpit);
         Confirm();
+    }
+
+    public void FlyTo(StarMap.StarSystem s)
+    {
+        Jump(s);
         WaitFor(() => Map.shipState == StarMap.ShipState.Landed);
     }
 

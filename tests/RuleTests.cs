@@ -37,9 +37,7 @@ public class RuleTests
         string[] refusals = { "You are not welcome there", "You are not welcome there", "Toasters already sold there" };
         for (int i = 0; i < 3; i++)
         {
-            g.SetDestination(p[i]);
-            g.WalkTo(Movement.e.cockpit);
-            g.Confirm();
+            g.Jump(p[i]);
             Assert.Equal(refusals[i], Play.Prompt);
             Assert.Equal(StarMap.ShipState.InSpace, Play.Map.shipState);
         }
