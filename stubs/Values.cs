@@ -158,20 +158,14 @@ namespace UnityEngine
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
     }
 
-    /// <summary>A curve from (t0, v0) to (t1, v1), straight or eased in and out; flat outside.</summary>
+    /// <summary>A curve from (t0, v0) to (t1, v1), eased in and out; flat outside.</summary>
     public class AnimationCurve
     {
         float t0, v0, t1, v1;
-        bool eased;
-
-        public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
-        {
-            return new AnimationCurve { t0 = t0, v0 = v0, t1 = t1, v1 = v1 };
-        }
 
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1)
         {
-            return new AnimationCurve { t0 = t0, v0 = v0, t1 = t1, v1 = v1, eased = true };
+            return new AnimationCurve { t0 = t0, v0 = v0, t1 = t1, v1 = v1 };
         }
 
         internal float LastTime => t1;
@@ -179,7 +173,7 @@ namespace UnityEngine
         public float Evaluate(float t)
         {
             float s = Mathf.Clamp01((t - t0) / (t1 - t0));
-            return v0 + (v1 - v0) * (eased ? s * s * (3 - 2 * s) : s);
+            return v0 + (v1 - v0) * s * s * (3 - 2 * s);
         }
     }
 }
