@@ -118,6 +118,7 @@ public class Movement : MonoBehaviour
     {
         interaction = Interaction.None;
         Collider2D spot = touching.Count > 0 ? touching[touching.Count - 1] : null;
+        int item = spot != null ? ItemNum(spot) : -1;
         string prompt = null;
 
         if (spot == cockpit)
@@ -150,7 +151,7 @@ public class Movement : MonoBehaviour
             interaction = Interaction.StationExit;
             prompt = "back to the ship";
         }
-        else if (spot != null && ItemNum(spot) >= 0 && StarMap.e.DetectItemForSale(ItemNum(spot)))
+        else if (item >= 0 && StarMap.e.DetectItemForSale(item))
         {
             interaction = Interaction.Item;
             prompt = "barter";
