@@ -67,9 +67,7 @@ public class JobTests
     {
         using Play g = new Play();
         g.Wait(3);
-        g.WalkTo(Movement.e.starMapConsole);
-        g.Confirm();
-        g.Wait(0.7f);
+        g.OpenMap();
         Assert.True(Play.Map.active);
         Assert.False(Movement.e.input);
         StarMap.Planet p = Play.Planets(2)[1];

@@ -149,12 +149,17 @@ public class Play : IDisposable
         return p;
     }
 
-    /// <summary>At the console: opens the map, steps the cursor onto s and sets it as the destination.</summary>
-    public void SetDestination(StarMap.StarSystem s)
+    public void OpenMap()
     {
         WalkTo(Movement.e.starMapConsole);
         Confirm();
         Wait(0.7f);
+    }
+
+    /// <summary>At the console: opens the map, steps the cursor onto s and sets it as the destination.</summary>
+    public void SetDestination(StarMap.StarSystem s)
+    {
+        OpenMap();
         StarMap.StarSystem at = Selected();
         if (at != s)
         {

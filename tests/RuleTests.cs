@@ -11,9 +11,7 @@ public class RuleTests
     {
         using Play g = new Play();
         g.Wait(3);
-        g.WalkTo(Movement.e.starMapConsole);
-        g.Confirm();
-        g.Wait(0.7f);
+        g.OpenMap();
         StarMap.StarSystem at = Play.Selected();
         StarMap.Planet[] next = Array.FindAll(Play.Planets(3), p => p != at);
         Play.Put(next[0], at.coordX + 1, at.coordY);
