@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class Movement : MonoBehaviour
 {
@@ -72,8 +73,12 @@ public class Movement : MonoBehaviour
                 break;
             case Interaction.Item:
                 StarMap.e.AttemptToTrade();
-                // A bought item leaves its slot empty, so the spot has nothing left to barter.
-                CheckTriggers();
+                // A bought item leaves its slot empty and the station text cleared, so the spot has
+                // nothing left to barter. A refused barter keeps the game's own message.
+                if (SpaceStationEntity.e.text.GetComponent<Text>().text.Length == 0)
+                {
+                    CheckTriggers();
+                }
                 break;
             case Interaction.StationExit:
                 StarMap.e.AttemptToLeaveStation();

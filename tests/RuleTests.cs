@@ -181,6 +181,10 @@ public class RuleTests
             Assert.Same(drawn[i], shop.itemsForSale[i].needs);
             Assert.All(drawn[i], n => Assert.Contains(n, owned));
         }
+        shop.itemsForSale[1].needs = null;
+        g.WalkTo(SpaceStationEntity.e.itemPivots[1].GetComponent<Collider2D>());
+        g.Confirm();
+        Assert.Equal("Cannot barter", Play.Prompt);
         g.WalkTo(SpaceStationEntity.e.itemPivots[2].GetComponent<Collider2D>());
         g.Confirm();
         Assert.Null(shop.itemsForSale[2]);
