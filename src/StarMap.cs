@@ -949,19 +949,19 @@ public class StarMap : MonoBehaviour
         foreach (SpriteRenderer r in renderers)
         {
             r.DOKill();
-            r.color = new Color(r.color.r, r.color.g, r.color.b, 0);
+            r.color = new Color(r.color.r, r.color.g, r.color.b, 1);
             r.DOFade(0, screenContentsDisappearTime).SetEase(Ease.InCirc);
         }
         foreach (Text t in texts)
         {
             t.DOKill();
             t.gameObject.SetActive(true);
-            t.color = new Color(t.color.r, t.color.g, t.color.b, 0);
+            t.color = new Color(t.color.r, t.color.g, t.color.b, 1);
             t.DOFade(0, screenContentsDisappearTime).SetEase(Ease.InCirc);
         }
         root.transform.DOKill();
-        root.transform.localScale = new Vector3(0, 1, 1);
-        root.transform.DOScaleX(1, screenContentsDisappearTime).OnComplete(() => HideScreenContentsOnComplete(root, texts));
+        root.transform.localScale = new Vector3(1, 1, 1);
+        root.transform.DOScaleX(0, screenContentsDisappearTime).OnComplete(() => HideScreenContentsOnComplete(root, texts));
     }
     void HideScreenContentsOnComplete(Transform root, Text[] texts)
     {
@@ -1033,10 +1033,18 @@ public class StarMap : MonoBehaviour
         }
         else
         {
+            int oldStarX = selectedStarX;
+            int oldStarY = selectedStarY;
             selectedStarX = newStarX;
             selectedStarY = newStarY;
             if (byX == 0 && byY == 0) byX = 1;
             SelectStar(byX, byY);
+            // Off the grid, the selection stays, so the stored cell goes back to it.
+            if (stars[selectedStarX, selectedStarY] == null)
+            {
+                selectedStarX = oldStarX;
+                selectedStarY = oldStarY;
+            }
             return;
         }
     }
@@ -1214,7 +1222,7 @@ public class StarMap : MonoBehaviour
     }
     /// <summary>
     /// Cycles to the next non-null wardrobe slot and swaps. The worn clothing goes into that slot
-    /// unless it is naked, in which case the slot is removed.
+    /// unless it is naked, in which case the slot is left empty.
     /// </summary>
     public void SwitchClothes()
     {
@@ -1271,7 +1279,7 @@ public class StarMap : MonoBehaviour
             toPutOn.itemSpriteObject.transform.localPosition = pivotPos;
         } else
         {
-            clothingsInWardrobe.RemoveAt(curClothing);
+            clothingsInWardrobe[curClothing] = null;
         }
 
         CreateSpriteForItem(toWear);
@@ -1378,7 +1386,7 @@ public class StarMap : MonoBehaviour
     /// <summary>
     /// Keeps the existing needs if the player still owns every one of them. Otherwise it draws 2
     /// distinct owned items (90%), or 1 or 3 (5% each). If the player owns fewer than the drawn
-    /// count, the old needs are left as they are.
+    /// count, the item gets no needs and cannot be bartered.
     /// </summary>
     void GenerateRequirements(Sellable item)
     {
@@ -1401,7 +1409,11 @@ public class StarMap : MonoBehaviour
         }
         //### pick needs
         int howManyNeeds = Random.value > 0.1f ? (2) : (Random.value > 0.5f ? (1) : (3));
-        if (onBoard.Count < howManyNeeds) return;
+        if (onBoard.Count < howManyNeeds)
+        {
+            item.needs = null;
+            return;
+        }
 
         List<Sellable> newNeeds = new List<Sellable>();
         for (int i = 0; i < howManyNeeds; i++)
@@ -1708,17 +1720,19 @@ public class StarMap : MonoBehaviour
         if (detectedItem is Trinket)
         {
             capacityNeeded -= needTrinkets.Count;
-            if (trinketsInCargo.Count + capacityNeeded > cargoCapacity)
+            if (trinketsInCargo.FindAll(t => t != null).Count + capacityNeeded > cargoCapacity)
             {
                 Writer.e.Warn("Not enough room in cargo");
+                return;
             }
         }
         if (detectedItem is Clothing)
         {
             capacityNeeded -= needClothings.Count;
-            if (clothingsInWardrobe.Count + capacityNeeded > wardrobeCapacity)
+            if (CountClothingsInWardrobe() + capacityNeeded > wardrobeCapacity)
             {
                 Writer.e.Warn("Not enough room in wardrobe");
+                return;
             }
         }
         SpaceStation ss = currentStar as SpaceStation;
@@ -2023,6 +2037,7 @@ public class StarMap : MonoBehaviour
         blackHole.DOKill();
         DOTween.Kill(twirlScale);
         DOTween.Kill(twirlHeight);
+        DOTween.Kill("twirl");
         DOTween.To(() => twirlScale, x => twirlScale = x, 0f, timeToUnSuck).SetEase(Ease.InCubic);
         blackHole.transform.DOScale(0, timeToUnSuck).SetEase(Ease.InCubic);
         yield return new WaitForSeconds(timeToUnSuck);

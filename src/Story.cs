@@ -77,13 +77,15 @@ public class Story : MonoBehaviour
 
         if (!skipAll)
         {
-            StartCoroutine(SoundFadeIn());
             StartCoroutine(Fadeout());
 
             if (!splashScreen && !noIntroOnStart)
             {
                 StartSequence(0);
             }
+
+            // Started after StartSequence, which stops every coroutine on this object.
+            StartCoroutine(SoundFadeIn());
         }
         else
         {
@@ -130,7 +132,10 @@ public class Story : MonoBehaviour
 
         yield return new WaitForSeconds(splashFadeOutDuration);
 
-        splashScreen.gameObject.SetActive(false);
+        if (splashScreen)
+        {
+            splashScreen.gameObject.SetActive(false);
+        }
 
         if (!noIntroOnStart)
         {

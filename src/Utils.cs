@@ -4,17 +4,20 @@ using UnityEngine;
 public class Utils
 {
     private static readonly string[] SizeSuffixes = new string[] { "kilo", "mega", "giga", "tera", "peta", "exa", "zetta", "yotta" };
+    private static readonly string[] SmallSizeSuffixes = new string[] { "milli", "micro", "nano", "pico", "femto", "atto", "zepto", "yocto" };
 
     #region UI follow
     public static void UIFollow(RectTransform rectTransform, Transform target)
     {
-        RectTransform canvasRectTransform = rectTransform.GetComponentInParent<Canvas>().GetComponent<RectTransform>();
+        Canvas canvas = rectTransform.GetComponentInParent<Canvas>();
+        RectTransform canvasRectTransform = canvas.GetComponent<RectTransform>();
 
         Vector2 ViewportPosition = RectTransformUtility.WorldToScreenPoint(Camera.main, target.position);
 
-        // Screen points have their origin at the bottom left. Subtracting half the canvas size
-        // turns the point into an offset from the canvas centre.
-        rectTransform.anchoredPosition = ViewportPosition - canvasRectTransform.sizeDelta / 2;
+        // Screen points have their origin at the bottom left. Dividing by the scale factor turns
+        // pixels into canvas units, and subtracting half the canvas size turns the point into an
+        // offset from the canvas centre.
+        rectTransform.anchoredPosition = ViewportPosition / canvas.scaleFactor - canvasRectTransform.sizeDelta / 2;
     }
 
     /// <summary>
@@ -55,7 +58,7 @@ public class Utils
                 break;
 
             case -1:
-                prefix = decPrefixes[-degree - 1].ToString();
+                prefix = useFullPrefix ? SmallSizeSuffixes[-degree - 1] : decPrefixes[-degree - 1].ToString();
                 break;
         }
         string suffix = (space) ? " " : string.Empty;

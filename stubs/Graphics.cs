@@ -65,6 +65,8 @@ namespace UnityEngine
 
     public class Canvas : Behaviour
     {
+        /// <summary>Canvas units per screen pixel are 1 / scaleFactor; a canvas scaler sets it.</summary>
+        public float scaleFactor { get; set; } = 1f;
     }
 
     public static class RectTransformUtility

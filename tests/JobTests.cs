@@ -70,6 +70,15 @@ public class JobTests
         g.OpenMap();
         Assert.True(Play.Map.active);
         Assert.False(Movement.e.input);
+        Play.Map.desciptionLockPosition.GetComponentInParent<Shake>().enabled = false;
+        g.Wait(0.1f);
+        RectTransform description = Play.Map.descriptionText.rectTransform;
+        Vector2 unscaled = description.anchoredPosition;
+        description.GetComponentInParent<Canvas>().scaleFactor = 2;
+        ((RectTransform)description.GetComponentInParent<Canvas>().transform).sizeDelta = new Vector2(960, 540);
+        g.Wait(0.1f);
+        Assert.Equal(unscaled.x / 2, description.anchoredPosition.x, 3);
+        Assert.Equal(unscaled.y / 2, description.anchoredPosition.y, 3);
         StarMap.Planet p = Play.Planets(2)[1];
         p.requiredClothing = Play.Map.clothings[1];
         Play.Put(p, Play.Selected().coordX + 1, Play.Selected().coordY);

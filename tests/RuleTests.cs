@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>The rules that the jobs rest on.</summary>
@@ -148,7 +149,7 @@ public class RuleTests
         StarMap.SpaceStation shop = Play.Replace(Play.Planets(1)[0], new StarMap.SpaceStation());
         for (int i = 0; i < 5; i++)
         {
-            shop.itemsForSale[i] = Copy(Play.Map.clothings[i % 3]);
+            shop.itemsForSale[i] = Copy(i < 4 ? Play.Map.clothings[i % 3] : Play.Map.trinkets[0]);
         }
 
         g.FlyTo(free);
@@ -165,7 +166,7 @@ public class RuleTests
         g.WalkTo(SpaceStationEntity.e.itemPivots[0].GetComponent<Collider2D>());
         g.Confirm();
         Assert.Equal("Not enough room in cargo", Play.Prompt);
-        Assert.Contains("Container is full", g.Output.ToString());
+        Assert.NotNull(free.itemsForSale[0]);
         Assert.Equal(5, Play.Map.GetListOfOwnedItems().Count);
         g.WalkTo(Movement.e.stationExit);
         g.Confirm();
@@ -196,12 +197,52 @@ public class RuleTests
         {
             Assert.All(s?.needs ?? new StarMap.Sellable[0], n => Assert.Contains(n, owned));
         }
+        // The cargo list still holds the traded trinkets' empty slots; they are room.
+        shop.itemsForSale[4].needs = new StarMap.Sellable[] { owned.Find(o => o is StarMap.Clothing) };
+        g.WalkTo(SpaceStationEntity.e.itemPivots[4].GetComponent<Collider2D>());
+        g.Confirm();
+        Assert.Null(shop.itemsForSale[4]);
         g.WalkTo(Movement.e.stationExit);
         g.Confirm();
         g.BackInShip();
         g.TakeOff();
         Assert.NotNull(shop.itemsForSale[2]);
         Assert.Equal(0, shop.itemsSold);
+    }
+
+    [Fact]
+    public void NeedsLeftFromTradedItemsAreDroppedWhenThePlayerOwnsTooFew()
+    {
+        using Play g = new Play();
+        g.Wait(3);
+        StarMap.SpaceStation shop = Play.First<StarMap.SpaceStation>();
+        shop.isAbandoned = false;
+        shop.itemsForSale[0] = Copy(Play.Map.clothings[0]);
+        shop.itemsForSale[0].needs = new StarMap.Sellable[] { Copy(Play.Map.trinkets[0]) };
+        g.FlyTo(shop);
+        g.GoOut();
+        g.WalkTo(SpaceStationEntity.e.itemPivots[0].GetComponent<Collider2D>());
+        g.Confirm();
+        Assert.Equal("Cannot barter", Play.Prompt);
+        Assert.NotNull(shop.itemsForSale[0]);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void WithoutASplashTheSoundStillFadesIn(bool noIntroOnStart)
+    {
+        using Play g = new Play();
+        SceneManager.Register(0, () =>
+        {
+            Scene0.Build();
+            Story.e.splashScreen = null;
+            Story.e.noIntroOnStart = noIntroOnStart;
+        });
+        SceneManager.LoadScene(0);
+        g.Wait(3);
+        Assert.Equal(Story.e.maxVolume, AudioListener.volume);
+        Assert.Equal(noIntroOnStart, Phone.e.ringing);
     }
 
     static StarMap.Sellable Copy(StarMap.Sellable item)
