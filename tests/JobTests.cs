@@ -74,8 +74,9 @@ public class JobTests
         g.Wait(0.1f);
         RectTransform description = Play.Map.descriptionText.rectTransform;
         Vector2 unscaled = description.anchoredPosition;
-        description.GetComponentInParent<Canvas>().scaleFactor = 2;
-        ((RectTransform)description.GetComponentInParent<Canvas>().transform).sizeDelta = new Vector2(960, 540);
+        Canvas canvas = description.GetComponentInParent<Canvas>();
+        canvas.scaleFactor = 2;
+        ((RectTransform)canvas.transform).sizeDelta = new Vector2(960, 540);
         g.Wait(0.1f);
         Assert.Equal(unscaled.x / 2, description.anchoredPosition.x, 3);
         Assert.Equal(unscaled.y / 2, description.anchoredPosition.y, 3);
