@@ -12,12 +12,12 @@ public class Utils
         Canvas canvas = rectTransform.GetComponentInParent<Canvas>();
         RectTransform canvasRectTransform = canvas.GetComponent<RectTransform>();
 
-        Vector2 ViewportPosition = RectTransformUtility.WorldToScreenPoint(Camera.main, target.position);
+        Vector2 screenPoint = RectTransformUtility.WorldToScreenPoint(Camera.main, target.position);
 
         // Screen points have their origin at the bottom left. Dividing by the scale factor turns
         // pixels into canvas units, and subtracting half the canvas size turns the point into an
         // offset from the canvas centre.
-        rectTransform.anchoredPosition = ViewportPosition / canvas.scaleFactor - canvasRectTransform.sizeDelta / 2;
+        rectTransform.anchoredPosition = screenPoint / canvas.scaleFactor - canvasRectTransform.sizeDelta / 2;
     }
 
     /// <summary>
@@ -25,10 +25,9 @@ public class Utils
     /// </summary>
     public static T GetRandomEnum<T>()
     {
-        System.Array A = System.Enum.GetValues(typeof(T));
+        System.Array values = System.Enum.GetValues(typeof(T));
         // Range with ints excludes the upper bound, so every enum value can be picked.
-        T V = (T)A.GetValue(UnityEngine.Random.Range(0, A.Length));
-        return V;
+        return (T)values.GetValue(UnityEngine.Random.Range(0, values.Length));
     }
     #endregion
 
