@@ -279,9 +279,9 @@ public class StarMap : MonoBehaviour
         public override void CloneTo(Sellable item)
         {
             base.CloneTo(item);
-            Trinket newITrinket = item as Trinket;
-            newITrinket.prefab = prefab;
-            newITrinket.trinketColor = trinketColor;
+            Trinket newTrinket = item as Trinket;
+            newTrinket.prefab = prefab;
+            newTrinket.trinketColor = trinketColor;
         }
     }
     [System.Serializable]
@@ -328,9 +328,9 @@ public class StarMap : MonoBehaviour
         {
             bool sameTrinket;
             bool sameAction;
-            string text1 = trinket != null ? trinket.name : string.Empty;
-            string text2 = (m.trinket != null ? m.trinket.name : string.Empty);
-            sameTrinket = text1 == text2;
+            string trinketName = trinket != null ? trinket.name : string.Empty;
+            string otherTrinketName = (m.trinket != null ? m.trinket.name : string.Empty);
+            sameTrinket = trinketName == otherTrinketName;
             sameAction = (direction == m.direction && type == m.type);
             return sameTrinket && sameAction;
         }
@@ -1537,7 +1537,7 @@ public class StarMap : MonoBehaviour
             Debug.Log("Container is full");
             return;
         }
-        int i_ = space == -1 ? container.Count : space;
+        int slot = space == -1 ? container.Count : space;
 
         Sellable newItem;
         if (item is Trinket)
@@ -1557,7 +1557,7 @@ public class StarMap : MonoBehaviour
         // Trinket sprites are centred on the slot. Clothing sprites keep their own pivot.
         Vector3 localOffset = item is Trinket ? (-GetLocalCenter(newItem.itemSpriteObject)) : Vector3.zero;
 
-        newItem.itemSpriteObject.transform.localPosition = (Vector3.right * (pixelDistance / 16) * i_) + localOffset;
+        newItem.itemSpriteObject.transform.localPosition = (Vector3.right * (pixelDistance / 16) * slot) + localOffset;
         if (item is Trinket)
         {
             if (space > -1)
