@@ -894,7 +894,6 @@ public class StarMap : MonoBehaviour
     public void ShowProtoTrinkets()
     {
         float scaleInPixels = 10 * 0.0625f;
-        int movesToShow = 0;
         Vector3 POS = Vector3.zero;
         GameObject temp = Instantiate(tradingClothingPrefab);
         temp.transform.parent = infoMovesPivot;
@@ -902,7 +901,6 @@ public class StarMap : MonoBehaviour
         temp.GetComponent<SpriteRenderer>().color = clothings[Random.Range(0, clothings.Length)].wardrobeColor;
         temp.GetComponent<SpriteRenderer>().sortingOrder = 30;
 
-        movesToShow = 1;
         GameObject temp2 = Instantiate(trinkets[Random.Range(0, trinkets.Count)].prefab);
         POS = Vector3.right * scaleInPixels - Vector3.up * (scaleInPixels * 0.75f) - GetLocalCenter(temp2);
         temp2.transform.parent = infoMovesPivot;
@@ -1876,7 +1874,7 @@ public class StarMap : MonoBehaviour
 
             planetT.position = orbitPos;
             planetT.localScale = Vector3.one * (returning ? planetOrbitScale : planetHyperInScale);
-            float inTime = returning ? 6f : 6f;
+            float inTime = 6f;
             planetT.DOMove(Vector3.zero, inTime).SetEase(returning? transition.returnMoveInCurve : transition.hyperMoveInCurve);
             planetT.DOScale(transition.planetFinalScale, inTime).SetEase(returning ? transition.returnScaleInCurve : transition.hyperScaleInCurve);
             // The shadow starts 2 s before the 6 s approach ends, so it settles as the planet
