@@ -585,7 +585,7 @@ public class StarMap : MonoBehaviour
         clothings[0].CloneTo(startingOut);
         Wear(startingOut);
 
-        GenerateStarfield2();
+        GenerateStarfield();
 
         CreateStarshakeHierarchy();
         SelectStar(0, 0);
@@ -733,7 +733,7 @@ public class StarMap : MonoBehaviour
         return sys;
     }
 
-    void GenerateStarfield2()
+    void GenerateStarfield()
     {
         stars = new StarSystem[gridWidth, gridHeight];
 
